@@ -367,7 +367,7 @@ namespace ValreNex.Scheduling
 
         int mSecondsDelay;
 
-        SchedulerType mSchedulerType;
+        SchedulerType mSchedulerType = SchedulerType.NetworkRouter;
         int mSchedulerId;
         bool mForceDisable;
         bool mForceEnable;
