@@ -108,15 +108,15 @@ namespace ValreNex.Scheduling
                 // disabled the scheduler in the database.
                 if (mForceDisable)
                 {
-                    errLoc = string.Format("Unable to terminate schedule due to the following error: ");
+                    errLoc = "Unable to terminate schedule due to the following error: ";
                     TerminateSchedules();
                     mForceDisable = false;
                 }
                 else
                 {
-                    errLoc = string.Format("Unable to update scheduler diagnostic table due to the following error: ");
+                    errLoc = "Unable to update scheduler diagnostic table due to the following error: ";
                     // Log the tick in the diagnostic table only if we are not shutting down.
-                    NomAccessor.UpdateTickTable(System.DateTime.Now, mSecondsDelay, mSchedulerId);
+                    NomAccessor.UpdateTickTable(DateTime.Now, mSecondsDelay, mSchedulerId);
                 }
 
                 // This is reached only when nothing above threw, so a clean tick polls at the
