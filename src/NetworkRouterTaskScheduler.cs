@@ -84,7 +84,7 @@ namespace ValreNex.Scheduling
         public void Operate()
         {
             string errLoc = string.Empty;
-            int iMinuteFactor = 2;
+            int iDelayFactor = 2;
 
             try
             {
@@ -121,7 +121,7 @@ namespace ValreNex.Scheduling
 
                 // This is reached only when nothing above threw, so a clean tick polls at the
                 // configured interval.
-                iMinuteFactor = 1;
+                iDelayFactor = 1;
             }
             catch (Exception er)
             {
@@ -129,10 +129,10 @@ namespace ValreNex.Scheduling
                                         string.Format("{0} {1} ", errLoc, er));
             }
 
-            // A failed tick leaves iMinuteFactor at 2, so the next poll waits twice as long. For
+            // A failed tick leaves iDelayFactor at 2, so the next poll waits twice as long. For
             // example, with mSecondsDelay 30 the next call comes after 60 seconds instead of 30.
             // The factor is reset to 1 only after every step in the try block has succeeded.
-            m_PollingInterval = new TimeSpan(0, 0, mSecondsDelay * iMinuteFactor);
+            m_PollingInterval = new TimeSpan(0, 0, mSecondsDelay * iDelayFactor);
 
             // Clear this flag, if it was true.
             mForceDisable = false;
