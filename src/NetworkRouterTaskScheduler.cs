@@ -1,9 +1,7 @@
 using Interop.Scheduler;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading.Tasks;
 
 namespace ValreNex.Scheduling
 {
