@@ -283,11 +283,11 @@ namespace ValreNex.Scheduling
                             case ScheduleState.Deleted:
                                 oPortConnectionScheduledTask.Delete(iTaskID);
                                 break;
-                            // A state not listed here, including Expired and Unknown, leaves the
-                            // task untouched.
                             case ScheduleState.Suspended:
                                 oPortConnectionScheduledTask.Suspend(iTaskID);
                                 break;
+                            // A state not listed here, including Expired and Unknown, leaves the
+                            // task untouched.
                         }
                     }
                     else
